@@ -115,7 +115,8 @@ namespace DgUpdater.Tests
 				}
 				finally
 				{
-					device.Kill();
+					// A stand-in that ended by itself (a port in use) is not killed, so its own failure is reported.
+					if (!device.HasExited) device.Kill();
 					device.WaitForExit();
 					lock (output) DeviceOutput = output.ToString();
 				}
