@@ -104,8 +104,8 @@ namespace DgUpdater
                         return false;
                     }
 
-                    // Zero parts is rejected because the file loops would then check nothing.
-                    if (0 == cmn.FileDivideMax)
+                    // Zero or fewer parts are rejected because the file loops would then check nothing.
+                    if (0 >= cmn.FileDivideMax)
                     {
                         Console.WriteLine("Error: Update batch file is wrong.");
                         return false;
@@ -277,6 +277,13 @@ namespace DgUpdater
             catch (Exception)
             {
                 Console.WriteLine("Error:Get series name!");
+                return false;
+            }
+
+            // The header fields below end at byte 188.
+            if (bs.Length < 188)
+            {
+                Console.WriteLine("The file header is not valid.");
                 return false;
             }
 

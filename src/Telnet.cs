@@ -247,8 +247,6 @@ namespace DgUpdater
 				suppressGoAheadMessage.Length);
 				
 			// 接続成功だったら、ヘッダ部の情報引く
-			stream.Read(recvData, 0, recvData.Length);
-			
 			if(!recieveData(ref recvData, ref totalLength))
 			{
 				return false;
@@ -345,7 +343,7 @@ namespace DgUpdater
 			
 			
 			//targetに指定した文字列の長さ分のデータを比較する
-			while(startIndex < max)
+			while(startIndex + target.Length <= max)
 			{
 				bool isMatch = true;
 				for(int index=0; index<target.Length; index++)

@@ -44,11 +44,8 @@ void Serve(NetworkStream stream)
 {
     stream.Write(new byte[] { 0xff, 0xfd, 0x18, 0xff, 0xfd, 0x1f }); // IAC DO TERMINAL-TYPE, IAC DO NAWS
     stream.ReadExactly(new byte[15]); // the client's options
-    stream.Write(new byte[] { 0xff, 0xfb, 0x03, 0xff, 0xfb, 0x01 }); // IAC WILL SUPPRESS-GO-AHEAD, IAC WILL ECHO
-    Thread.Sleep(200);
-    Send(stream, "Device stand-in\r\n");
-    Thread.Sleep(200);
-    Send(stream, "login: ");
+    // IAC WILL SUPPRESS-GO-AHEAD, IAC WILL ECHO, the banner and the login prompt, at once
+    stream.Write([0xff, 0xfb, 0x03, 0xff, 0xfb, 0x01, .. Encoding.ASCII.GetBytes("Device stand-in\r\nlogin: ")]);
     string? id = ReadLine(stream);
     Send(stream, "pass: ");
     string? password = ReadLine(stream);
