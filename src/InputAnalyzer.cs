@@ -162,7 +162,7 @@ namespace DgUpdater
                 Console.WriteLine("info:Master filename       : " + cmn.MasterFilename + "_XX.bin");
                 // The second file set is used only for usage 1 and when a second name was given.
                 // Only then is its path made absolute.
-                if (cmn.UsageCode == 1 && cmn.MasterFilename2 != "")
+                if (cmn.UsageCode == Common.USAGE_CODE_APP1 && cmn.MasterFilename2 != "")
                 {
                     Console.WriteLine("info:Master filename 2     : " + cmn.MasterFilename2 + "_XX.bin");
                     cmn.MasterFilename2 = Directory.GetCurrentDirectory() + "\\" + cmn.MasterFilename2;
@@ -204,7 +204,7 @@ namespace DgUpdater
             }
 
             // The second set must have the same number of parts as the first.
-            if (cmn.UsageCode == 1 && cmn.MasterFilename2 != "")
+            if (cmn.UsageCode == Common.USAGE_CODE_APP1 && cmn.MasterFilename2 != "")
             {
                 for (int i = 1; i <= cmn.FileDivideMax; i++)
                 {
@@ -404,7 +404,7 @@ namespace DgUpdater
         {
             // 一時的にUsageIDを7に変更
             uint backupUsage = cmn.UsageCode;
-            cmn.UsageCode = 7;
+            cmn.UsageCode = Common.USAGE_CODE_APP2;
             bool ret = checkFileProperation(localFile, cmn);
 
             // UsageIDを変更から元に戻す
