@@ -288,8 +288,8 @@ namespace DgUpdater
             }
 
             // Header type
-            uint headerType = (uint)((uint)(bs[offset] & 0xFF) << 8 |
-                               (uint)(bs[offset + 1] & 0xFF));
+            uint headerType = (uint)(bs[offset] & 0xFF) << 8 |
+                               (uint)(bs[offset + 1] & 0xFF);
             offset += 2;
             Console.WriteLine("info:  HeaderType:0x" + headerType.ToString("X"));
 
@@ -300,14 +300,14 @@ namespace DgUpdater
             offset += 2;
 
             // Contents size
-            contentsSize = (uint)((uint)(bs[offset] & 0xFF) << 8 |
-                           (uint)(bs[offset + 1] & 0xFF));
+            contentsSize = (uint)(bs[offset] & 0xFF) << 8 |
+                           (uint)(bs[offset + 1] & 0xFF);
             offset += 2;
 
-            fileSize = (uint)((uint)(bs[offset] & 0xFF) << 24 |
+            fileSize = (uint)(bs[offset] & 0xFF) << 24 |
                        (uint)(bs[offset + 1] & 0xFF) << 16 |
                        (uint)(bs[offset + 2] & 0xFF) <<  8 |
-                       (uint)(bs[offset + 3] & 0xFF));
+                       (uint)(bs[offset + 3] & 0xFF);
             offset += 4;
 
             // Calculate total file size.
@@ -317,10 +317,10 @@ namespace DgUpdater
             offset += 32;
 
             // Usage ID
-            uint usageNum = (uint)((uint)(bs[offset] & 0xFF) << 24 |
+            uint usageNum = (uint)(bs[offset] & 0xFF) << 24 |
                             (uint)(bs[offset + 1] & 0xFF) << 16 |
                             (uint)(bs[offset + 2] & 0xFF) <<  8 |
-                            (uint)(bs[offset + 3] & 0xFF));
+                            (uint)(bs[offset + 3] & 0xFF);
             offset += 4;
 
             if (cmn.UsageCode != usageNum)
@@ -355,11 +355,11 @@ namespace DgUpdater
             offset += 2;
 
             // Content number.
-            uint contentNum = (uint)(((uint)(bs[offset] & 0xFF)) << 8 |
-                              ((uint)(bs[offset + 1] & 0xFF)));
+            uint contentNum = (uint)(bs[offset] & 0xFF) << 8 |
+                              (uint)(bs[offset + 1] & 0xFF);
             offset += 2;
             // The part count stored in each header must equal the -num value.
-            if ((uint)contentNum != (uint)cmn.FileDivideMax)
+            if (contentNum != (uint)cmn.FileDivideMax)
             {
                 ret = false;
             }
@@ -379,7 +379,7 @@ namespace DgUpdater
 
             // The expected size is the bytes after the checksum field. For example, 16 units of
             // 512 give 8192, so the file must be 8192 + 188 = 8380 bytes.
-            if ((uint)fileSize != (uint)((uint)bs.Length - offset))
+            if (fileSize != (uint)bs.Length - offset)
             {
                 ret = false;
             }
@@ -420,10 +420,10 @@ namespace DgUpdater
         /// </summary>
         private bool varifyChecksum(byte[] bs, ref uint offset)
         {
-            uint fileChecksum = (uint)((uint)(bs[offset] & 0xFF) << 24 |
+            uint fileChecksum = (uint)(bs[offset] & 0xFF) << 24 |
                                        (uint)(bs[offset + 1] & 0xFF) << 16 |
                                        (uint)(bs[offset + 2] & 0xFF) << 8 |
-                                       (uint)(bs[offset + 3] & 0xFF));
+                                       (uint)(bs[offset + 3] & 0xFF);
             // Advancing the caller's offset to 188 here is what the content size check after this
             // call relies on, so that check must stay after this call.
             offset += 4;
