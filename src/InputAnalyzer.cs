@@ -61,9 +61,9 @@ namespace DgUpdater
         /**********************************************/
         private bool analyzeInput(string[] args, ref Common cmn)
         {
-            bool NecParam1 = false;
-            bool NecParam2 = false;
-            bool NecParam3 = false;
+            bool isMasterFilenameInput = false;
+            bool isFileDivideMaxInput = false;
+            bool isUsageCodeInput = false;
 
             for (int i = 0; i < args.Length; i++)
             {
@@ -87,7 +87,7 @@ namespace DgUpdater
                         break;
                     }
                     cmn.MasterFilename = args[i];
-                    NecParam1 = true;
+                    isMasterFilenameInput = true;
                 }
                 else if (args[i].IndexOf("-num") == 0)
                 {
@@ -111,7 +111,7 @@ namespace DgUpdater
                         return false;
                     }
 
-                    NecParam2 = true;
+                    isFileDivideMaxInput = true;
                 }
                 else if (args[i].IndexOf("-us") == 0)
                 {
@@ -129,7 +129,7 @@ namespace DgUpdater
                         Console.WriteLine("Error: Update batch file is wrong.");
                         return false;
                     }
-                    NecParam3 = true;
+                    isUsageCodeInput = true;
                 }
                 else if (args[i].IndexOf("-ip") == 0)
                 {
@@ -150,7 +150,7 @@ namespace DgUpdater
             bool ret = true;
 
             // -f, -num and -us are required. -f2 and -ip are optional.
-            if (false == NecParam1 || false == NecParam2 || false == NecParam3)
+            if (false == isMasterFilenameInput || false == isFileDivideMaxInput || false == isUsageCodeInput)
             {
                 Console.WriteLine("Error: Update batch file is wrong.");
                 ret = false;
